@@ -4,6 +4,7 @@ using Teigha.Geometry;
 using Teigha.Runtime;
 using Bricscad.ApplicationServices;
 using Bricscad.EditorInput;
+using StraightSkeletonAutoCAD;
 using DB = Teigha.DatabaseServices;
 
 namespace StraightSkeletonBricsCAD
