@@ -159,8 +159,8 @@ namespace BricsCADHost
 
         private static string Format(Point3d p)
         {
-            // Adding 0.0 turns a rounded -0 into 0.
-            return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", Math.Round(p.X, 6) + 0.0, Math.Round(p.Y, 6) + 0.0, Math.Round(p.Z, 6) + 0.0);
+            // Fixed-point, never an exponent; adding 0.0 turns a rounded -0 into 0.
+            return string.Format(CultureInfo.InvariantCulture, "{0:0.######},{1:0.######},{2:0.######}", Math.Round(p.X, 6) + 0.0, Math.Round(p.Y, 6) + 0.0, Math.Round(p.Z, 6) + 0.0);
         }
     }
 }
