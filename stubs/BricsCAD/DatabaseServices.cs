@@ -140,10 +140,7 @@ namespace Teigha.DatabaseServices
 
         public IEnumerator<ObjectId> GetEnumerator()
         {
-            // A copy, so a caller may append while it walks the block.
-            List<ObjectId> ids = new List<ObjectId>(entities.Count);
-            for (int i = 0; i < entities.Count; i++) ids.Add(entities[i].ObjectId);
-            return ids.GetEnumerator();
+            foreach (Entity entity in entities) yield return entity.ObjectId;
         }
 
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
