@@ -1606,9 +1606,10 @@ namespace StraightSkeletonAutoCAD
                 double len = d.Length;
                 if (len <= finalTol) continue;
                 Vec2 unit = d / len;
-                // Directions point toward +X, or +Y when vertical, so a segment and its reverse
+                // Directions point toward +X, or +Y when vertical (X within ORTHO_DOT_EPS, so the
+                // sign of a rounding error in X does not matter), so a segment and its reverse
                 // share a key.
-                if (unit.X < 0.0 || (Math.Abs(unit.X) <= ORTHO_DOT_EPS && unit.Y < 0.0)) unit = unit * -1.0;
+                if (Math.Abs(unit.X) <= ORTHO_DOT_EPS ? unit.Y < 0.0 : unit.X < 0.0) unit = unit * -1.0;
 
                 // Each component is quantised in steps of 1e-8. Example: unit (0.6, 0.8) gives the
                 // key (60000000, 80000000).

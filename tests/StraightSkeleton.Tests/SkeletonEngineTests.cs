@@ -41,6 +41,19 @@ namespace StraightSkeleton.Tests
                 Assert.True(inner.DistanceTo(new Vec2(5, 5)) < 1e-9);
                 Assert.Equal(System.Math.Sqrt(50), s.A.DistanceTo(s.B), 9);
             }
+
+            // Two upward pieces of the line x = 0.3; the second leans by a rounding error to
+            // negative X (0.1 + 0.2 is a hair above 0.3) and must still join the first.
+            List<Segment2> vertical = new List<Segment2>
+            {
+                new Segment2(new Vec2(0.3, 0), new Vec2(0.3, 4)),
+                new Segment2(new Vec2(0.1 + 0.2, 4), new Vec2(0.3, 10))
+            };
+
+            SkeletonEngine.FinalizeSegments(vertical, 1e-9);
+
+            Assert.Single(vertical);
+            Assert.Equal(10.0, vertical[0].A.DistanceTo(vertical[0].B), 9);
         }
     }
 }
