@@ -642,11 +642,11 @@ namespace StraightSkeletonAutoCAD
                             bool onEdge = PointOnMovingEdge(apexAt, a0At, a1At, edge.Tangent, eventTol * 4.0, sameLoop);
                             double distA0 = apexAt.DistanceTo(a0At);
                             double distA1 = apexAt.DistanceTo(a1At);
-                            double vtx_tol = eventTol * 4.0;
+                            double vertexTol = eventTol * 4.0;
                             if (!onEdge)
                             {
                                 // Reflex-edge touch possible only if apex is within tol of an endpoint
-                                if (distA0 <= vtx_tol || distA1 <= vtx_tol)
+                                if (distA0 <= vertexTol || distA1 <= vertexTol)
                                 {
                                     int tgtVi = distA0 <= distA1 ? ti : ti2;
                                     // The nearer end must not be the apex or its neighbour;
@@ -661,7 +661,7 @@ namespace StraightSkeletonAutoCAD
                                     continue; // No point contact — this edge is not the target.
                                 }
                             }
-                            else if (distA0 <= vtx_tol || distA1 <= vtx_tol)
+                            else if (distA0 <= vertexTol || distA1 <= vertexTol)
                             {
                                 int tgtVi = distA0 <= distA1 ? ti : ti2;
                                 if (sameLoop && (tgtVi == vi || (tgtVi + 1) % srcN == vi || (vi + 1) % srcN == tgtVi))
@@ -771,8 +771,8 @@ namespace StraightSkeletonAutoCAD
             }
             merged.Add(new WaveVertex(contact, 0));
             int j = (reflexIdx + 1) % src.Count;
-            int guard2 = 0;
-            while (j != reflexIdx && guard2++ < src.Count)
+            int srcGuard = 0;
+            while (j != reflexIdx && srcGuard++ < src.Count)
             {
                 merged.Add(src[j]);
                 j = (j + 1) % src.Count;
@@ -808,8 +808,8 @@ namespace StraightSkeletonAutoCAD
         {
             for (int li = 0; li < loops.Count; li++)
             {
-                WaveLoop logic = loops[li];
-                List<WaveVertex> V = logic.Vertices;
+                WaveLoop srcLoop = loops[li];
+                List<WaveVertex> V = srcLoop.Vertices;
                 int n = V.Count;
                 for (int vi = 0; vi < n; vi++)
                 {
@@ -828,15 +828,15 @@ namespace StraightSkeletonAutoCAD
                             // The corner itself and its two neighbours are excluded.
                             if (ti == vi || (ti + 1) % n == vi || (vi + 1) % n == ti) continue;
                             if (V[vi].P.DistanceTo(V[ti].P) > tol * 8.0) continue;
-                            SplitEvent selfSplit = new SplitEvent(logic, logic, V[vi], V[ti], 0.0, true);
+                            SplitEvent selfSplit = new SplitEvent(srcLoop, srcLoop, V[vi], V[ti], 0.0, true);
                             if (ApplyRegionEvent(loops, selfSplit, tol * 2.0)) return true;
                         }
                     }
                     for (int tli = 0; tli < loops.Count; tli++)
                     {
-                        WaveLoop tgtLogic = loops[tli];
-                        List<WaveVertex> tv = tgtLogic.Vertices;
-                        bool sameLoop = object.ReferenceEquals(logic, tgtLogic);
+                        WaveLoop targetLoop = loops[tli];
+                        List<WaveVertex> tv = targetLoop.Vertices;
+                        bool sameLoop = object.ReferenceEquals(srcLoop, targetLoop);
                         if (sameLoop && !isReflex) continue;
                         for (int ti = 0; ti < tv.Count; ti++)
                         {
@@ -844,7 +844,7 @@ namespace StraightSkeletonAutoCAD
                             if (sameLoop && (ti == vi || ti2 == vi)) continue;
                             double u;
                             if (!PointOnSegment(V[vi].P, tv[ti].P, tv[ti2].P, tol * 8.0, true, out u)) continue;
-                            SplitEvent split = new SplitEvent(logic, tgtLogic, V[vi], tv[ti], 0.0);
+                            SplitEvent split = new SplitEvent(srcLoop, targetLoop, V[vi], tv[ti], 0.0);
                             if (ApplyRegionEvent(loops, split, tol * 2.0)) return true;
                         }
                     }
@@ -996,14 +996,14 @@ namespace StraightSkeletonAutoCAD
 
             for (int li = 0; li < loops.Count; li++)
             {
-                WaveLoop logic = loops[li];
-                List<WaveVertex> V = logic.Vertices;
+                WaveLoop loop = loops[li];
+                List<WaveVertex> V = loop.Vertices;
                 int n = V.Count;
                 if (n < 3) continue;
 
                 // Build edge cache — compute normal once per edge
-                WaveEdgeInfo[] ec = logic.EdgeCache;
-                if (ec == null || ec.Length != n) { ec = new WaveEdgeInfo[n]; logic.EdgeCache = ec; }
+                WaveEdgeInfo[] ec = loop.EdgeCache;
+                if (ec == null || ec.Length != n) { ec = new WaveEdgeInfo[n]; loop.EdgeCache = ec; }
                 for (int i = 0; i < n; i++)
                 {
                     int j = (i + 1) % n;
@@ -1030,8 +1030,8 @@ namespace StraightSkeletonAutoCAD
                 }
 
                 // Identify reflex vertices for this loop (once)
-                bool[] reflex = logic.ReflexCache;
-                if (reflex == null || reflex.Length != n) { reflex = new bool[n]; logic.ReflexCache = reflex; }
+                bool[] reflex = loop.ReflexCache;
+                if (reflex == null || reflex.Length != n) { reflex = new bool[n]; loop.ReflexCache = reflex; }
                 for (int k = 0; k < n; k++)
                 {
                     reflex[k] = false;
@@ -1098,8 +1098,8 @@ namespace StraightSkeletonAutoCAD
                                 {
                                     double distA0 = apexAt.DistanceTo(a0At);
                                     double distA1 = apexAt.DistanceTo(a1At);
-                                    double vtx_tol = eventTol * 4.0;
-                                    if (distA0 <= vtx_tol || distA1 <= vtx_tol)
+                                    double vertexTol = eventTol * 4.0;
+                                    if (distA0 <= vertexTol || distA1 <= vertexTol)
                                     {
                                         int tgtVi = distA0 <= distA1 ? ti : ti2;
                                         if (tgtVi == k || (tgtVi + 1) % n == k || (k + 1) % n == tgtVi)
@@ -1112,7 +1112,7 @@ namespace StraightSkeletonAutoCAD
                                 }
 
                                 if (dt < bestTime) bestTime = Math.Max(0.0, dt);
-                                SplitEvent ev = new SplitEvent(logic, V[k], splitTarget, Math.Max(0.0, dt), useVertexSplit);
+                                SplitEvent ev = new SplitEvent(loop, V[k], splitTarget, Math.Max(0.0, dt), useVertexSplit);
                                 if (bestSplit == null || dt <= bestSplit.Time + candidateTol)
                                     bestSplit = ev;
                     }
@@ -1207,27 +1207,27 @@ namespace StraightSkeletonAutoCAD
                 while (start < n && collapse[start]) start++;
                 int first = (start + 1) % n;
                 bool[] used = new bool[n];
-                int used2 = 0;
+                int usedCount = 0;
                 List<WaveVertex> rv = new List<WaveVertex>();
-                int i2 = first;
-                while (used2 < n)
+                int current = first;
+                while (usedCount < n)
                 {
-                    if (used[i2]) { i2 = (i2 + 1) % n; continue; }
-                    if (!collapse[i2]) { used[i2] = true; used2++; rv.Add(old[i2]); i2 = (i2 + 1) % n; continue; }
+                    if (used[current]) { current = (current + 1) % n; continue; }
+                    if (!collapse[current]) { used[current] = true; usedCount++; rv.Add(old[current]); current = (current + 1) % n; continue; }
 
                     Vec2 sum = new Vec2(0, 0);
                     int count = 0;
-                    while (!used[i2] && collapse[i2])
+                    while (!used[current] && collapse[current])
                     {
-                        used[i2] = true; used2++;
-                        sum += old[i2].P; count++;
-                        i2 = (i2 + 1) % n;
+                        used[current] = true; usedCount++;
+                        sum += old[current].P; count++;
+                        current = (current + 1) % n;
                     }
-                    if (!used[i2]) { used[i2] = true; used2++; sum += old[i2].P; count++; }
+                    if (!used[current]) { used[current] = true; usedCount++; sum += old[current].P; count++; }
                     // The averaged corner is a new vertex carrying the loop's reflex sign.
                     int sign = loops[li].Clockwise ? 1 : -1;
                     if (count > 0) rv.Add(new WaveVertex(sum / (double)count, sign));
-                    i2 = (i2 + 1) % n;
+                    current = (current + 1) % n;
                 }
 
                 RemoveCollinearVertices(rv, tol);
@@ -1866,28 +1866,28 @@ namespace StraightSkeletonAutoCAD
                 Vec2 a = v[pi].P, b = v[i].P, c = v[ni].P;
                 Vec2 u = b - a, w = c - b;
                 double lu = u.Length, lw = w.Length;
-                bool collinear2 = lu <= tol || lw <= tol;
-                if (!collinear2)
+                bool collinear = lu <= tol || lw <= tol;
+                if (!collinear)
                 {
                     double lsum = Math.Max(1.0, lu + lw);
-                    collinear2 = Math.Abs(Vec2.Cross(u, w)) <= tol * lsum && Vec2.Dot(u, w) > 0.0;
+                    collinear = Math.Abs(Vec2.Cross(u, w)) <= tol * lsum && Vec2.Dot(u, w) > 0.0;
                 }
-                if (!collinear2) continue;
+                if (!collinear) continue;
                 alive[i] = false; aliveCount--;
                 next[pi] = ni; prev[ni] = pi;
                 q.Enqueue(pi); q.Enqueue(ni);
             }
             if (aliveCount == n) return;
-            List<WaveVertex> result2 = new List<WaveVertex>(aliveCount);
+            List<WaveVertex> result = new List<WaveVertex>(aliveCount);
             int s = 0;
             while (s < n && !alive[s]) s++;
             if (s < n)
             {
                 int cur = s;
-                do { result2.Add(v[cur]); cur = next[cur]; } while (cur != s && result2.Count < aliveCount);
+                do { result.Add(v[cur]); cur = next[cur]; } while (cur != s && result.Count < aliveCount);
             }
             v.Clear();
-            v.AddRange(result2);
+            v.AddRange(result);
         }
 
         /// <summary>
