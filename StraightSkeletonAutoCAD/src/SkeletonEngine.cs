@@ -168,7 +168,7 @@ namespace StraightSkeletonAutoCAD
             // One event per iteration; the budget is 100 per corner, at least 500 and at most
             // 100000. Example: 20 corners allow 2000 iterations, while 2000 corners would allow
             // 200000 and are capped.
-            long eventBudget0 = Math.Max(500L, ((long)n0) * 100L);
+            long eventBudget0 = Math.Max(500L, n0 * 100L);
             // Keep the event cap practical for interactive AutoCAD use.
             if (eventBudget0 > 100000L) eventBudget0 = 100000L;
             int eventBudget = (int)eventBudget0;
@@ -323,7 +323,7 @@ namespace StraightSkeletonAutoCAD
             double eventTol = Math.Max(tol * 10.0, 1e-10);
             // The budget grows with n squared: 2000 + 64n + 4n², capped at 10000. Example: 8
             // corners give 2000 + 512 + 256 = 2768; 40 corners give 10960 and are capped.
-            long eventBudget0 = Math.Max(1L, (long)n0);
+            long eventBudget0 = Math.Max(1L, n0);
             eventBudget0 = 2000L + 64L * eventBudget0 + 4L * eventBudget0 * eventBudget0;
             if (eventBudget0 > 10000L) eventBudget0 = 10000L;
             int eventBudget = (int)eventBudget0;
@@ -1226,7 +1226,7 @@ namespace StraightSkeletonAutoCAD
                     if (!used[current]) { used[current] = true; usedCount++; sum += old[current].P; count++; }
                     // The averaged corner is a new vertex carrying the loop's reflex sign.
                     int sign = loops[li].Clockwise ? 1 : -1;
-                    if (count > 0) rv.Add(new WaveVertex(sum / (double)count, sign));
+                    if (count > 0) rv.Add(new WaveVertex(sum / count, sign));
                     current = (current + 1) % n;
                 }
 
@@ -1549,12 +1549,10 @@ namespace StraightSkeletonAutoCAD
                     Vec2 hit = (pA + pB) * 0.5;
                     double na = Vec2.Dot(hit - s.A, adx) / (aLen * aLen);
                     double nb = Vec2.Dot(hit - other.A, bdx) / (bLen * bLen);
-                    double skipU = Math.Max(1e-12, Math.Min(1e-6, finalTol / aLen * 4.0));
-                    double skipV = Math.Max(1e-12, Math.Min(1e-6, finalTol / bLen * 4.0));
                     // Cuts at an end are skipped because 0 and 1 are already present. cuts is
                     // indexed by the original segment index.
-                    if (na > skipU && na < 1.0 - skipU) cuts[sorted[outer]].Add(na);
-                    if (nb > skipV && nb < 1.0 - skipV) cuts[sorted[ib]].Add(nb);
+                    if (na > cTolU && na < 1.0 - cTolU) cuts[idx].Add(na);
+                    if (nb > cTolV && nb < 1.0 - cTolV) cuts[jIdx].Add(nb);
                 }
             }
 

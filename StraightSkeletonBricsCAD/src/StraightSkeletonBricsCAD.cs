@@ -91,8 +91,7 @@ namespace StraightSkeletonBricsCAD
                             // minimum of 1. For example, a vertex 1000 units away may be up to
                             // 1e-4 off the plane.
                             if (offPlane > 1e-7 * Math.Max(1.0,rel.Length)) { ed.WriteMessage("\nAll selected polylines must lie in the same plane. No entities were created."); return; }
-                            Vec2 q = new Vec2(rel.DotProduct(u), rel.DotProduct(v));
-                            local.Add(q);
+                            local.Add(new Vec2(rel.DotProduct(u), rel.DotProduct(v)));
                         }
                         // Each boundary gets its own tolerance. Pairwise tests use the larger of
                         // the two.
