@@ -357,7 +357,8 @@ namespace StraightSkeletonAutoCAD
                     return false;
                 }
 
-                double dt;                SplitEvent splitEvent;
+                double dt;
+                SplitEvent splitEvent;
                 if (!FindNextRegionEvent(loops, tol, eventTol, out dt, out splitEvent))
                 {
                     error = "No valid edge-collapse, split, or island/hole contact event could be found.";
@@ -990,7 +991,7 @@ namespace StraightSkeletonAutoCAD
             bestTime = double.PositiveInfinity;
             bestSplit = null;
 
-            // --- Single pass: find best edge-collapse AND reflex-vertex-split candidates.
+            // Single pass: find best edge-collapse AND reflex-vertex-split candidates.
             // Pre-compute per-loop edge normals and per-vertex reflex flags once, then
             // share across both candidate types.
 
@@ -1090,31 +1091,31 @@ namespace StraightSkeletonAutoCAD
                         Vec2 a0At = a0 + V[ti].Velocity * dt;
                         Vec2 a1At = V[ti2].P + V[ti2].Velocity * dt;
 
-                                bool useVertexSplit = false;
-                                WaveVertex splitTarget = V[ti];
-                                // Interior is required, so a contact at an edge end becomes a
-                                // vertex split at the nearer end, never an edge split.
-                                if (!PointOnMovingEdge(apexAt, a0At, a1At, edge.Tangent, eventTol * 4.0, true))
-                                {
-                                    double distA0 = apexAt.DistanceTo(a0At);
-                                    double distA1 = apexAt.DistanceTo(a1At);
-                                    double vertexTol = eventTol * 4.0;
-                                    if (distA0 <= vertexTol || distA1 <= vertexTol)
-                                    {
-                                        int tgtVi = distA0 <= distA1 ? ti : ti2;
-                                        if (tgtVi == k || (tgtVi + 1) % n == k || (k + 1) % n == tgtVi)
-                                            continue;
-                                        splitTarget = V[tgtVi];
-                                        useVertexSplit = true;
-                                    }
-                                    else
-                                        continue;
-                                }
+                        bool useVertexSplit = false;
+                        WaveVertex splitTarget = V[ti];
+                        // Interior is required, so a contact at an edge end becomes a
+                        // vertex split at the nearer end, never an edge split.
+                        if (!PointOnMovingEdge(apexAt, a0At, a1At, edge.Tangent, eventTol * 4.0, true))
+                        {
+                            double distA0 = apexAt.DistanceTo(a0At);
+                            double distA1 = apexAt.DistanceTo(a1At);
+                            double vertexTol = eventTol * 4.0;
+                            if (distA0 <= vertexTol || distA1 <= vertexTol)
+                            {
+                                int tgtVi = distA0 <= distA1 ? ti : ti2;
+                                if (tgtVi == k || (tgtVi + 1) % n == k || (k + 1) % n == tgtVi)
+                                    continue;
+                                splitTarget = V[tgtVi];
+                                useVertexSplit = true;
+                            }
+                            else
+                                continue;
+                        }
 
-                                if (dt < bestTime) bestTime = Math.Max(0.0, dt);
-                                SplitEvent ev = new SplitEvent(loop, V[k], splitTarget, Math.Max(0.0, dt), useVertexSplit);
-                                if (bestSplit == null || dt <= bestSplit.Time + candidateTol)
-                                    bestSplit = ev;
+                        if (dt < bestTime) bestTime = Math.Max(0.0, dt);
+                        SplitEvent ev = new SplitEvent(loop, V[k], splitTarget, Math.Max(0.0, dt), useVertexSplit);
+                        if (bestSplit == null || dt <= bestSplit.Time + candidateTol)
+                            bestSplit = ev;
                     }
                 }
             }
@@ -1584,6 +1585,7 @@ namespace StraightSkeletonAutoCAD
             segments.Clear();
             segments.AddRange(output);
         }
+
         /// <summary>
         /// Groups segments by quantised direction, clusters those lying on one line within tol, and
         /// replaces each chain of overlapping or end-to-end pieces (gaps up to tol) with one
@@ -1929,6 +1931,7 @@ namespace StraightSkeletonAutoCAD
             }
             return true;
         }
+
         /// <summary>
         /// Orientation values are segment length times distance, so tol is scaled by the length (at
         /// least 1) to compare them as distances. A proper crossing needs both pairs strictly on
@@ -1967,5 +1970,5 @@ namespace StraightSkeletonAutoCAD
             if (u < -tol || u > 1.0 + tol) return false;
             return p.DistanceTo(a + d * u) <= tol;
         }
-} // end of SkeletonEngine class
-} // end of StraightSkeletonAutoCAD namespace
+    }
+}
